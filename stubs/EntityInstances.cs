@@ -155,39 +155,34 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
     }
 
     /// <summary>
-    /// extension:doCommand: runs the entity command named by the commandId argument, with the
-    /// same arguments.
+    /// The extension commands' common route: find an entity command by the id one argument holds
+    /// and run it.
     /// </summary>
-    public sealed class ExtensionDoCommandExecutor : CommandInstance
+    public abstract class ExtensionLookupExecutor : CommandInstance
     {
         private readonly Func<string, BoundItem<CommandInstance>> _lookup;
         private readonly DriverLogger _logger;
 
-        public ExtensionDoCommandExecutor(Func<string, BoundItem<CommandInstance>> lookup, DriverLogger logger)
+        protected ExtensionLookupExecutor(Func<string, BoundItem<CommandInstance>> lookup, DriverLogger logger)
             : base(null)
         {
             _lookup = lookup;
             _logger = logger;
         }
 
-        public override void Execute(object instance, IDictionary<string, DriverEntityValue> args, EntityTypeLookup typeLookup, Action<DriverEntityCommandResult> resultCallback)
-        {
-            RunNamed(_lookup, _logger, args, "commandId", args, typeLookup, resultCallback);
-        }
-
         /// <summary>
         /// Looks up the id held in args[idArgument] and runs what it finds with runArgs; a missing
         /// or unknown id is logged and reported as an error result.
         /// </summary>
-        internal static void RunNamed(Func<string, BoundItem<CommandInstance>> lookup, DriverLogger logger, IDictionary<string, DriverEntityValue> args, string idArgument, IDictionary<string, DriverEntityValue> runArgs, EntityTypeLookup typeLookup, Action<DriverEntityCommandResult> resultCallback)
+        protected void RunNamed(IDictionary<string, DriverEntityValue> args, string idArgument, IDictionary<string, DriverEntityValue> runArgs, EntityTypeLookup typeLookup, Action<DriverEntityCommandResult> resultCallback)
         {
             DriverEntityValue idValue;
             string id = (args != null && args.TryGetValue(idArgument, out idValue)) ? idValue.GetValue<string>() : null;
-            BoundItem<CommandInstance> found = string.IsNullOrEmpty(id) ? null : lookup(id);
+            BoundItem<CommandInstance> found = string.IsNullOrEmpty(id) ? null : _lookup(id);
             if (found == null)
             {
                 string message = "Unknown " + idArgument + ": " + (id ?? "<none>");
-                logger.Log(LogEntryLevel.Error, message);
+                _logger.Log(LogEntryLevel.Error, message);
                 if (resultCallback != null)
                 {
                     resultCallback(new DriverEntityCommandResult(true, new DriverEntityValue(message)));
@@ -199,19 +194,31 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
     }
 
     /// <summary>
+    /// extension:doCommand: runs the entity command named by the commandId argument, with the
+    /// same arguments.
+    /// </summary>
+    public sealed class ExtensionDoCommandExecutor : ExtensionLookupExecutor
+    {
+        public ExtensionDoCommandExecutor(Func<string, BoundItem<CommandInstance>> lookup, DriverLogger logger)
+            : base(lookup, logger)
+        {
+        }
+
+        public override void Execute(object instance, IDictionary<string, DriverEntityValue> args, EntityTypeLookup typeLookup, Action<DriverEntityCommandResult> resultCallback)
+        {
+            RunNamed(args, "commandId", args, typeLookup, resultCallback);
+        }
+    }
+
+    /// <summary>
     /// extension:setPropertyValue: the same route as doCommand for a propertyId and a value; the
     /// item the lookup finds for the id is run with the value as its one argument.
     /// </summary>
-    public sealed class ExtensionSetPropertyValueExecutor : CommandInstance
+    public sealed class ExtensionSetPropertyValueExecutor : ExtensionLookupExecutor
     {
-        private readonly Func<string, BoundItem<CommandInstance>> _lookup;
-        private readonly DriverLogger _logger;
-
         public ExtensionSetPropertyValueExecutor(Func<string, BoundItem<CommandInstance>> lookup, DriverLogger logger)
-            : base(null)
+            : base(lookup, logger)
         {
-            _lookup = lookup;
-            _logger = logger;
         }
 
         public override void Execute(object instance, IDictionary<string, DriverEntityValue> args, EntityTypeLookup typeLookup, Action<DriverEntityCommandResult> resultCallback)
@@ -222,7 +229,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
             {
                 valueArgs["value"] = value;
             }
-            ExtensionDoCommandExecutor.RunNamed(_lookup, _logger, args, "propertyId", valueArgs, typeLookup, resultCallback);
+            RunNamed(args, "propertyId", valueArgs, typeLookup, resultCallback);
         }
     }
 }

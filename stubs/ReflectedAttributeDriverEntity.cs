@@ -3,6 +3,7 @@
 // definition changes. Not the host's code.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
@@ -96,24 +97,17 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         /// </summary>
         public IDictionary<string, string> GetCommandNames()
         {
-            Dictionary<string, string> names = new Dictionary<string, string>();
-            foreach (KeyValuePair<string, BoundItem<CommandInstance>> command in _commands)
-            {
-                DriverEntityCommandDefinition definition = command.Value.Item.Definition;
-                names.Add(command.Key, (definition == null || definition.FriendlyName == null) ? null : definition.FriendlyName.Text);
-            }
-            return names;
+            return _commands.ToDictionary(c => c.Key, c => FriendlyText(c.Value.Item.Definition == null ? null : c.Value.Item.Definition.FriendlyName));
         }
 
         public IDictionary<string, string> GetEventNames()
         {
-            Dictionary<string, string> names = new Dictionary<string, string>();
-            foreach (KeyValuePair<string, BoundItem<EventInstance>> entityEvent in _events)
-            {
-                DriverEntityEventDefinition definition = entityEvent.Value.Item.Definition;
-                names.Add(entityEvent.Key, (definition == null || definition.FriendlyName == null) ? null : definition.FriendlyName.Text);
-            }
-            return names;
+            return _events.ToDictionary(e => e.Key, e => FriendlyText(e.Value.Item.Definition == null ? null : e.Value.Item.Definition.FriendlyName));
+        }
+
+        private static string FriendlyText(DriverEntityLocalizedString friendlyName)
+        {
+            return friendlyName == null ? null : friendlyName.Text;
         }
 
         /// <summary>
@@ -173,14 +167,11 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
             public override DriverEntityValue? GetValue(object instance, EntityTypeLookup typeLookup)
             {
+                // The driver's attribute properties are strings and booleans.
                 object value = _property.GetValue(instance);
                 if (value is bool)
                 {
                     return new DriverEntityValue((bool)value);
-                }
-                if (value is int || value is long)
-                {
-                    return new DriverEntityValue(Convert.ToInt64(value));
                 }
                 return new DriverEntityValue((string)value);
             }
