@@ -78,7 +78,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         }
 
         /// <summary>
-        /// Null when no property or command has that id.
+        /// Null when nothing of that kind has that id.
         /// </summary>
         public BoundItem<PropertyInstance> GetProperty(string id)
         {
