@@ -149,18 +149,16 @@ namespace Crestron.DeviceDrivers.SDK
 
     public sealed class DataDrivenConfigurationControllerArgs
     {
-        private DataDrivenConfigurationControllerArgs(IList<ConfigurationStep> steps, string controllerId)
+        private DataDrivenConfigurationControllerArgs(IList<ConfigurationStep> steps)
         {
             Steps = steps;
-            ControllerId = controllerId;
         }
 
         public IList<ConfigurationStep> Steps { get; private set; }
-        public string ControllerId { get; private set; }
 
         public static DataDrivenConfigurationControllerArgs FromResources(DriverControllerCreationArgs args, DriverImplementationResources resources, string controllerId)
         {
-            return new DataDrivenConfigurationControllerArgs(resources.ConfigurationSteps, controllerId);
+            return new DataDrivenConfigurationControllerArgs(resources.ConfigurationSteps);
         }
     }
 
@@ -200,8 +198,9 @@ namespace Crestron.DeviceDrivers.SDK
         {
             List<string> invalidIds = new List<string>();
             Dictionary<string, string> errors = new Dictionary<string, string>();
-            Apply(null, _steps.SelectMany(s => s.ConfigurationItems), values, invalidIds, errors);
-            List<ConfigurationItem> remaining = _steps.SelectMany(s => s.ConfigurationItems).Where(i => !_values.ContainsKey(i.Id)).ToList();
+            IEnumerable<ConfigurationItem> catalog = _steps.SelectMany(s => s.ConfigurationItems);
+            Apply(null, catalog, values, invalidIds, errors);
+            List<ConfigurationItem> remaining = catalog.Where(i => !_values.ContainsKey(i.Id)).ToList();
             return new ApplyConfigurationResult(remaining, invalidIds, errors);
         }
 

@@ -125,12 +125,10 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
     {
         public ConfigurableDriverEntity(string controllerId, ReflectedAttributeDriverEntity entity, IDriverConfigurationController configurationController)
         {
-            ControllerId = controllerId;
             Entity = entity;
             ConfigurationController = configurationController;
         }
 
-        public string ControllerId { get; private set; }
         public ReflectedAttributeDriverEntity Entity { get; private set; }
         public IDriverConfigurationController ConfigurationController { get; private set; }
     }

@@ -82,11 +82,9 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
     {
         public DriverEntityEventDefinition(IDictionary<string, DriverEntityPropertyDefinition> properties, DriverEntityLocalizedString friendlyName)
         {
-            Properties = properties;
             FriendlyName = friendlyName;
         }
 
-        public IDictionary<string, DriverEntityPropertyDefinition> Properties { get; private set; }
         public DriverEntityLocalizedString FriendlyName { get; private set; }
     }
 
@@ -95,13 +93,9 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
         /// <param name="notUsed">Always null from the driver.</param>
         public DriverEntityCommandDefinition(IDictionary<string, DriverEntityParameterDefinition> parameters, DriverEntityTypeDefinition returnType, string notUsed, DriverEntityLocalizedString friendlyName)
         {
-            Parameters = parameters;
-            ReturnType = returnType;
             FriendlyName = friendlyName;
         }
 
-        public IDictionary<string, DriverEntityParameterDefinition> Parameters { get; private set; }
-        public DriverEntityTypeDefinition ReturnType { get; private set; }
         public DriverEntityLocalizedString FriendlyName { get; private set; }
     }
 
