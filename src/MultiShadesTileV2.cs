@@ -209,6 +209,9 @@ namespace MultiShadesTileV2
         public ApplyConfigurationStepResult ApplyConfigurationStep(string stepId, IDictionary<string, string> values)
         {
             ApplyConfigurationStepResult result = _inner.ApplyConfigurationStep(stepId, values);
+            // The caller's own apply: its invalid ids, errors and message are the ones reported,
+            // even when empty steps are skipped after it.
+            ApplyConfigurationStepResult applied = result;
 
             // Skip past steps that are empty after filtering, applying them with
             // an empty values set, until a non-empty step is reached.
@@ -219,14 +222,15 @@ namespace MultiShadesTileV2
                 if (nextFiltered.ConfigurationItems.Count > 0)
                 {
                     // A step object that filtering left unchanged is passed through with the
-                    // original result; a new result is built only when items were dropped.
-                    if (!ReferenceEquals(nextFiltered, result.NextConfigurationStep))
+                    // original result; a new result is built only when items were dropped or
+                    // steps were skipped.
+                    if (!ReferenceEquals(nextFiltered, result.NextConfigurationStep) || !ReferenceEquals(result, applied))
                     {
                         return new ApplyConfigurationStepResult(
                             nextFiltered,
-                            result.InvalidConfigurationItemIdsReceived,
-                            result.ConfigurationErrorsByItemId,
-                            result.ErrorMessage);
+                            applied.InvalidConfigurationItemIdsReceived,
+                            applied.ConfigurationErrorsByItemId,
+                            applied.ErrorMessage);
                     }
                     return result;
                 }
@@ -236,6 +240,11 @@ namespace MultiShadesTileV2
                 result = _inner.ApplyConfigurationStep(result.NextConfigurationStep.Id, new Dictionary<string, string>());
             }
 
+            // Skipping ran to the last step, so no step follows; the caller's apply is reported.
+            if (result != null && !ReferenceEquals(result, applied))
+            {
+                return new ApplyConfigurationStepResult(null, applied.InvalidConfigurationItemIdsReceived, applied.ConfigurationErrorsByItemId, applied.ErrorMessage);
+            }
             return result;
         }
 

@@ -119,8 +119,11 @@ namespace MultiShadesTileV2.Tests
                 ApplyConfigurationStepResult names = configuration.ApplyConfigurationStep(first.Id, new Dictionary<string, string> { { "ShadeQuantity", "3" } });
                 Assert.Equal(new[] { "ShadeNameProperty1", "ShadeNameProperty2", "ShadeNameProperty3" }, names.NextConfigurationStep.ConfigurationItems.Select(i => i.Id));
 
-                // The steps for shades 11..20 and 21..30 are empty at quantity 3 and skipped.
-                Assert.Null(configuration.ApplyConfigurationStep(names.NextConfigurationStep.Id, new Dictionary<string, string>()).NextConfigurationStep);
+                // The steps for shades 11..20 and 21..30 are empty at quantity 3 and skipped, and
+                // what was wrong in the step applied is still reported.
+                ApplyConfigurationStepResult last = configuration.ApplyConfigurationStep(names.NextConfigurationStep.Id, new Dictionary<string, string> { { "ShadeName2", "Hall" } });
+                Assert.Null(last.NextConfigurationStep);
+                Assert.Equal(new[] { "ShadeName2" }, last.InvalidConfigurationItemIdsReceived);
 
                 Apply(controller, "ShadeQuantity=5");
                 Apply(controller, "ShadeQuantity=2");
