@@ -214,16 +214,16 @@ namespace MultiShadesTileV2
 
                 // Both extension executors are bound to GetCommand as their command-id lookup and
                 // are registered under the extension command ids.
-                ExtensionDoCommandExecutor doCommandExecutor = new ExtensionDoCommandExecutor((System.Func<string, BoundItem<CommandInstance>>)GetCommand, resources.Logger);
+                ExtensionDoCommandExecutor doCommandExecutor = new ExtensionDoCommandExecutor(GetCommand, resources.Logger);
                 AddCommand(this, "extension:doCommand", doCommandExecutor);
 
-                ExtensionSetPropertyValueExecutor setPropertyExecutor = new ExtensionSetPropertyValueExecutor((System.Func<string, BoundItem<CommandInstance>>)GetCommand, resources.Logger);
+                ExtensionSetPropertyValueExecutor setPropertyExecutor = new ExtensionSetPropertyValueExecutor(GetCommand, resources.Logger);
                 AddCommand(this, "extension:setPropertyValue", setPropertyExecutor);
 
                 // A null list means no shade counts as renamed, so this registers the defaults:
                 // shades 1 to 5, the all-shades group and the stop pairs. The returned change flag
                 // is discarded here.
-                SyncProgrammables((ICollection<int>)null);
+                SyncProgrammables(null);
             }
             catch (Exception ex)
             {
@@ -1447,8 +1447,8 @@ namespace MultiShadesTileV2
             AddShadeEvent(OpenEventId(n), prefix + " Open");
             // Commands route back through ShadeClose and ShadeOpen, so the license gate and range
             // check apply to programmed calls too.
-            AddShadeCommand(CloseOpId(n), prefix + " Close", (Action)(() => ShadeClose(shade)));
-            AddShadeCommand(OpenOpId(n), prefix + " Open", (Action)(() => ShadeOpen(shade)));
+            AddShadeCommand(CloseOpId(n), prefix + " Close", () => ShadeClose(shade));
+            AddShadeCommand(OpenOpId(n), prefix + " Open", () => ShadeOpen(shade));
             // Flags are set even if an add failed inside the helpers, since those failures are
             // only logged.
             _shadeRegistered[n - 1] = true;
@@ -1465,7 +1465,7 @@ namespace MultiShadesTileV2
             int shade = n;
             string prefix = NamePrefix(n) + _name[n - 1];
             AddShadeEvent(StopEventId(n), prefix + " Stop");
-            AddShadeCommand(StopOpId(n), prefix + " Stop", (Action)(() => ShadeStop(shade)));
+            AddShadeCommand(StopOpId(n), prefix + " Stop", () => ShadeStop(shade));
             _shadeStopRegistered[n - 1] = true;
         }
 
@@ -1502,8 +1502,8 @@ namespace MultiShadesTileV2
             UnregisterAllShades();
             AddShadeEvent("allShadesCloseEvent", "All Shades Close");
             AddShadeEvent("allShadesOpenEvent", "All Shades Open");
-            AddShadeCommand("allShadesCloseOp", "All Shades Close", (Action)(() => AllShadesClose()));
-            AddShadeCommand("allShadesOpenOp", "All Shades Open", (Action)(() => AllShadesOpen()));
+            AddShadeCommand("allShadesCloseOp", "All Shades Close", () => AllShadesClose());
+            AddShadeCommand("allShadesOpenOp", "All Shades Open", () => AllShadesOpen());
             _allShadesRegistered = true;
             // Cleared before the conditional RegisterAllShadesStop call so its guard does not skip
             // it.
@@ -1517,7 +1517,7 @@ namespace MultiShadesTileV2
             if (_allShadesStopRegistered)
                 return;
             AddShadeEvent("allShadesStopEvent", "All Shades Stop");
-            AddShadeCommand("allShadesStopOp", "All Shades Stop", (Action)(() => AllShadesStop()));
+            AddShadeCommand("allShadesStopOp", "All Shades Stop", () => AllShadesStop());
             _allShadesStopRegistered = true;
         }
 
@@ -1594,7 +1594,7 @@ namespace MultiShadesTileV2
                 Dictionary<string, DriverEntityParameterDefinition> cmdParams =
                     new Dictionary<string, DriverEntityParameterDefinition>();
                 DriverEntityCommandDefinition def = new DriverEntityCommandDefinition(
-                    cmdParams, (DriverEntityTypeDefinition)null, (string)null, new DriverEntityLocalizedString(friendlyName, null));
+                    cmdParams, null, null, new DriverEntityLocalizedString(friendlyName, null));
 
                 DriverEntityCommandMetadata meta = new DriverEntityCommandMetadata(true, false);
 
@@ -1850,7 +1850,7 @@ namespace MultiShadesTileV2
                 DiagError("ApplyConfigurationItems FAILED: " + ex.GetType().Name + ": " +
                     ex.Message + " | " + ex.StackTrace);
                 // Reports one general message with no per-item errors.
-                return new ConfigurationItemErrors((IDictionary<string, string>)null,
+                return new ConfigurationItemErrors(null,
                     "Failed to apply configuration: " + ex.Message);
             }
             // Null means the configuration was accepted.
