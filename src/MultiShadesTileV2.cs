@@ -20,15 +20,13 @@ namespace MultiShadesTileV2
 
             // The passed-in configuration controller is the one the entity exposes, so any
             // filtering happens inside the entity and not here.
-            DriverController controller = new DispatchingDeviceController(
+            return new DispatchingDeviceController(
                 new ConfigurableDriverEntity(
                     entity.ControllerId,
                     entity,
                     entity.ConfigurationController),
                 args,
                 null);
-
-            return controller;
             }
             catch (Exception ex)
             {

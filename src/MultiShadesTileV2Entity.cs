@@ -1439,16 +1439,13 @@ namespace MultiShadesTileV2
         private void RegisterShade(int n)
         {
             UnregisterShade(n);
-            // A local copy of the number is what the lambdas capture, giving each command its own
-            // fixed shade.
-            int shade = n;
             string prefix = NamePrefix(n) + _name[n - 1];
             AddShadeEvent(CloseEventId(n), prefix + " Close");
             AddShadeEvent(OpenEventId(n), prefix + " Open");
             // Commands route back through ShadeClose and ShadeOpen, so the license gate and range
             // check apply to programmed calls too.
-            AddShadeCommand(CloseOpId(n), prefix + " Close", () => ShadeClose(shade));
-            AddShadeCommand(OpenOpId(n), prefix + " Open", () => ShadeOpen(shade));
+            AddShadeCommand(CloseOpId(n), prefix + " Close", () => ShadeClose(n));
+            AddShadeCommand(OpenOpId(n), prefix + " Open", () => ShadeOpen(n));
             // Flags are set even if an add failed inside the helpers, since those failures are
             // only logged.
             _shadeRegistered[n - 1] = true;
@@ -1462,10 +1459,9 @@ namespace MultiShadesTileV2
             // Idempotent: a second call for an already registered stop pair does nothing.
             if (_shadeStopRegistered[n - 1])
                 return;
-            int shade = n;
             string prefix = NamePrefix(n) + _name[n - 1];
             AddShadeEvent(StopEventId(n), prefix + " Stop");
-            AddShadeCommand(StopOpId(n), prefix + " Stop", () => ShadeStop(shade));
+            AddShadeCommand(StopOpId(n), prefix + " Stop", () => ShadeStop(n));
             _shadeStopRegistered[n - 1] = true;
         }
 
@@ -1756,8 +1752,7 @@ namespace MultiShadesTileV2
                         if (values.TryGetValue("MainPageTitle", out titleValue) &&
                             titleValue.HasValue)
                         {
-                            string titleString = titleValue.Value.GetValue<string>();
-                            _mainPageTitle = titleString ?? "";
+                            _mainPageTitle = titleValue.Value.GetValue<string>() ?? "";
                         }
 
                         DriverEntityValue? showHomeValue;
@@ -1771,8 +1766,7 @@ namespace MultiShadesTileV2
                         DriverEntityValue? stopValue;
                         if (values.TryGetValue("ShowStopButton", out stopValue) && stopValue.HasValue)
                         {
-                            bool s = stopValue.Value.GetValue<bool>();
-                            _stopEnabled = s;
+                            _stopEnabled = stopValue.Value.GetValue<bool>();
                         }
 
                         DriverEntityValue? quantityValue;
