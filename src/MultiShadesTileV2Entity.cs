@@ -1594,7 +1594,7 @@ namespace MultiShadesTileV2
 
                 DriverEntityCommandMetadata meta = new DriverEntityCommandMetadata(true, false);
 
-                DelegateCommandInstance.ExecuteMethod into =
+                DelegateCommandInstance.ExecuteMethod execute =
                     delegate(string commandId, object instance,
                         IDictionary<string, DriverEntityValue> cmdArgs,
                         EntityTypeLookup typeLookup,
@@ -1611,7 +1611,7 @@ namespace MultiShadesTileV2
                 // The command declares no events it sends.
                 string[] sendsEvents = new string[0];
                 DelegateCommandInstance instance = new DelegateCommandInstance(
-                    id, def, meta, into, sendsEvents);
+                    id, def, meta, execute, sendsEvents);
 
                 AddCommand(this, id, instance);
             }
@@ -1786,13 +1786,13 @@ namespace MultiShadesTileV2
                                 nameValue.HasValue)
                             {
                                 // A null name restores the default, such as "Shade Name 3".
-                                string s = nameValue.Value.GetValue<string>()
+                                string name = nameValue.Value.GetValue<string>()
                                     ?? ("Shade Name " + i);
                                 // Unchanged names are skipped, so resending the same configuration
                                 // causes no rebuild and no definition-changed event.
-                                if (s == _name[i - 1])
+                                if (name == _name[i - 1])
                                     continue;
-                                _name[i - 1] = s;
+                                _name[i - 1] = name;
                                 changedNames.Add(i);
                             }
                         }
